@@ -16,6 +16,8 @@ using DocuSign.eSign.Api;
 using DocuSign.eSign.Model;
 using DocuSign.eSign.Client;
 using Newtonsoft.Json;
+using Configuration = DocuSign.eSign.Client.Configuration;
+using ListItem = DocuSign.eSign.Model.ListItem;
 
 namespace DocuSignConnector
 {
@@ -1036,8 +1038,8 @@ namespace DocuSignConnector
                                 noteTab.Font = fontToUse;
                                 // Notes get a fixed 200 by 100 box; unlike text tabs, they have no
                                 // height or width options.
-                                noteTab.Height = 100;
-                                noteTab.Width = 200;
+                                noteTab.Height = "100";
+                                noteTab.Width = "200";
 
                                 string[] parameters = ProcessTabParameters(currentDictionary[noteTabLabel], "note", "::", 4);
 
@@ -1634,8 +1636,8 @@ namespace DocuSignConnector
                                 textTab.Locked = "false";
                                 // Text fields default to 150 by 100. The height and width options
                                 // below replace these values.
-                                textTab.Width = 150;
-                                textTab.Height = 100;
+                                textTab.Width = "150";
+                                textTab.Height = "100";
 
                                 textTab.RecipientId = (recipientsDictionaryCounter + 1).ToString();
 
@@ -1736,7 +1738,7 @@ namespace DocuSignConnector
                                             {
                                                 throw new System.ApplicationException("Error processing maxlength optional parameter for Text tab");
                                             }
-                                            textTab.MaxLength = maxlength;
+                                            textTab.MaxLength = maxlength.ToString();
                                         }
 
                                         if (optionalProperties.ContainsKey("height"))
@@ -1745,7 +1747,7 @@ namespace DocuSignConnector
                                             {
                                                 throw new System.ApplicationException("Error processing height optional parameter for Text tab");
                                             }
-                                            textTab.Height = height;
+                                            textTab.Height = height.ToString();
                                         }
 
                                         if (optionalProperties.ContainsKey("width"))
@@ -1754,7 +1756,7 @@ namespace DocuSignConnector
                                             {
                                                 throw new System.ApplicationException("Error processing width optional parameter for Text tab");
                                             }
-                                            textTab.Width = width;
+                                            textTab.Width = width.ToString();
                                         }
 
                                         if (optionalProperties.ContainsKey("validationpattern"))
