@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using DocuSignConnector;
 using Intelledox.Action;
@@ -15,6 +17,24 @@ namespace DocuSignConnector.Tests
     {
         /// <summary>The business unit the data source falls back to outside a web request.</summary>
         public static readonly Guid DataSourceBusinessUnit = new Guid("0CC2007E-3344-4059-B368-9BAD2B9BD42B");
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the DocuSign stand-in on a free port, knowing the credentials that Settings gives.</summary>
+        public static DocuSignService.DocuSignServer StartDocuSign(out string url)
+        {
+            url = "http://127.0.0.1:" + FreePort() + "/";
+            var server = new DocuSignService.DocuSignServer(url, "ann@example.com", "secret", "key-1");
+            server.Start();
+            return server;
+        }
 
         public static void SetSettings(Guid businessUnit, Dictionary<string, string> values)
         {
