@@ -280,7 +280,7 @@ namespace DocuSignConnector
                     // Process tab names starting with checkbox                
                     foreach (KeyValuePair<string, string> pair in currentDictionary)
                     {
-                        if (pair.Key.StartsWith("checkbox"))
+                        if (pair.Key.StartsWith("checkbox") && pair.Key != "checkboxbulk")
                         {
                             checkBoxList.Add(pair.Key);
                         }
@@ -526,7 +526,7 @@ namespace DocuSignConnector
                             // If parameters start and end with backslash or contain a slash
                             if ((parameters[0].StartsWith("\\") && parameters[0].EndsWith("\\")) || (parameters[0].Contains("/")))
                             {
-                                signHere.AnchorString = currentDictionary["signature"];
+                                signHere.AnchorString = parameters[0];
                                 signHere.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -579,7 +579,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                dateSigned.AnchorString = currentDictionary["datesigned"];
+                                dateSigned.AnchorString = parameters[0];
                                 dateSigned.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -691,7 +691,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                company.AnchorString = currentDictionary["company"];
+                                company.AnchorString = parameters[0];
                                 company.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -742,7 +742,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                title.AnchorString = currentDictionary["title"];
+                                title.AnchorString = parameters[0];
                                 title.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -793,7 +793,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                approve.AnchorString = currentDictionary["approve"];
+                                approve.AnchorString = parameters[0];
                                 approve.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -839,7 +839,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                decline.AnchorString = currentDictionary["decline"];
+                                decline.AnchorString = parameters[0];
                                 decline.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -885,7 +885,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                firstName.AnchorString = currentDictionary["firstname"];
+                                firstName.AnchorString = parameters[0];
                                 firstName.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -937,7 +937,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                lastName.AnchorString = currentDictionary["lastname"];
+                                lastName.AnchorString = parameters[0];
                                 lastName.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -988,7 +988,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                fullName.AnchorString = currentDictionary["fullname"];
+                                fullName.AnchorString = parameters[0];
                                 fullName.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -1109,7 +1109,7 @@ namespace DocuSignConnector
                             // If parameters contain a backslash or slash
                             if ((parameters[0].Contains(@"\")) || (parameters[0].Contains("/")))
                             {
-                                signerAttachment.AnchorString = currentDictionary["attachment"];
+                                signerAttachment.AnchorString = parameters[0];
                                 signerAttachment.AnchorIgnoreIfNotPresent = "false";
                             }
                             else if (parameters[0].Contains(",")) // Process if coordinate
@@ -1386,9 +1386,9 @@ namespace DocuSignConnector
                         // To denote multiple checkboxes, intended for multi page documents
                         if (currentDictionary.ContainsKey("checkboxbulk"))
                         {
-                            // checkboxbulk runs after the checkbox{n} keys and replaces
-                            // CheckboxTabs, so only the bulk checkboxes remain on the signer.
-                            signer.Tabs.CheckboxTabs = new List<Checkbox>();
+                            // checkboxbulk runs after the checkbox{n} keys and adds the bulk
+                            // checkboxes to theirs.
+                            signer.Tabs.CheckboxTabs = signer.Tabs.CheckboxTabs ?? new List<Checkbox>();
 
                             // Check if locations use templates signs
                             if (currentDictionary["checkboxbulk"].Contains(@"\") || currentDictionary["checkboxbulk"].Contains("/"))
@@ -1486,7 +1486,7 @@ namespace DocuSignConnector
                                             // By default text is equal to value
                                             listItem.Text = listItem.Value;
 
-                                            Dictionary<string, string> listProperties = ProcessProperties(dropDownListValue.Substring(startOptionalIndex + 1, dropDownListValue.Length - startOptionalIndex - 3), '+');
+                                            Dictionary<string, string> listProperties = ProcessProperties(dropDownListValue.Substring(startOptionalIndex + 1, dropDownListValue.Length - startOptionalIndex - 2), '+');
 
                                             if (listProperties.ContainsKey("name"))
                                             {
@@ -2571,8 +2571,8 @@ namespace DocuSignConnector
                         }
 
                         InPersonSigner inpersonsigner = new InPersonSigner();
-                        // Only id and routing order are set for an in-person signer. The name and
-                        // email that were required on input are not copied onto it.
+                        inpersonsigner.Email = currentDictionary["email"];
+                        inpersonsigner.Name = currentDictionary["name"];
                         inpersonsigner.RecipientId = (recipientsDictionaryCounter + 1).ToString();
 
                         // Process Optional Recipient Parameters
@@ -2636,6 +2636,8 @@ namespace DocuSignConnector
                                         returnURLRecipientCounter = recipientsDictionaryCounter;
                                         inpersonsigner.ClientUserId = returnURLRecipientCounter.ToString();
                                         embedded = true;
+                                        returnURLName = inpersonsigner.Name;
+                                        returnURLEmail = inpersonsigner.Email;
                                     }
                                 }
                             }
@@ -2678,6 +2680,8 @@ namespace DocuSignConnector
                         }
 
                         Intermediary intermediary = new Intermediary();
+                        intermediary.Email = currentDictionary["email"];
+                        intermediary.Name = currentDictionary["name"];
                         intermediary.RecipientId = (recipientsDictionaryCounter + 1).ToString();
 
                         // Process Optional Recipient Parameters
@@ -3145,9 +3149,9 @@ namespace DocuSignConnector
         /// </summary>
         public string[] ProcessTabParameters(string value, string tabName, string splitString, int parameters)
         {
-            // The value is split on the separator without trimming, so spaces around "::" stay in
-            // each part. The result always has at least one element.
-            string[] parameterSplitted = value.Split(new string[] { splitString }, StringSplitOptions.None);
+            // Each part is trimmed, so spaces around "::" are not kept. The result always has at
+            // least one element.
+            string[] parameterSplitted = value.Split(new string[] { splitString }, StringSplitOptions.None).Select(part => part.Trim()).ToArray();
             // More parts than allowed throw only for the tab names listed below. Any other name
             // passes through unchecked.
             if (parameterSplitted.Length > parameters)
@@ -3270,7 +3274,7 @@ namespace DocuSignConnector
             // value. They are swapped for a marker before the split and restored after it. For
             // example, "tablabel=a!,b,required=true" with ',' gives "tablabel=a,b" and
             // "required=true".
-            parameterSplitted = Regex.Replace(value, "!" + splitChar.ToString(), "{placeholder}").Split(splitChar);
+            parameterSplitted = Regex.Replace(value, Regex.Escape("!" + splitChar.ToString()), "{placeholder}").Split(splitChar);
             for (int parameterCount = 0; parameterCount < parameterSplitted.Length; parameterCount++)
             {
                 parameterSplitted[parameterCount] = Regex.Replace(parameterSplitted[parameterCount], "{placeholder}", splitChar.ToString());
