@@ -607,7 +607,10 @@ namespace DocuSignConnector
         /// </summary>
         private static string GetResponseBody(HttpWebRequest request)
         {
-            return new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()).ReadToEnd();
+            // The response is closed so its connection goes back to the pool; left open, the
+            // third request to the same host waits for a free connection until it times out.
+            using (WebResponse response = request.GetResponse())
+                return new StreamReader(response.GetResponseStream()).ReadToEnd();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 // Stand-in for the DocuSign eSignature REST service, which cannot be reached from here. It answers
 // only the calls this plug-in makes, from the envelopes it keeps in memory:
 //   v2.1 (JSON, DocuSign.eSign SDK): login_information, create envelope, recipient and sender views.
+//   v2 (XML, the data source): login_information, envelopes' status, an envelope's documents and recipients.
 // Start it as: DocuSignService.exe <prefix, e.g. http://127.0.0.1:8080/> <username> <password> <integratorKey>
 using System;
 using System.Collections.Concurrent;
@@ -12,6 +13,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
+using System.Xml;
 using DocuSign.eSign.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -84,17 +86,23 @@ namespace DocuSignService
         private void Handle(HttpListenerContext context)
         {
             HttpListenerResponse response = context.Response;
+            bool xml = false;
             try
             {
                 string[] path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                if (path.Length < 3 || path[0] != "restapi" || path[1] != "v2.1")
+                xml = path.Length > 1 && path[1] == "v2";
+                if (path.Length < 3 || path[0] != "restapi" || (path[1] != "v2.1" && !xml))
                 {
-                    Error(response, 404, "INVALID_REQUEST_PARAMETER", "Unknown resource.");
+                    Error(response, xml, 404, "INVALID_REQUEST_PARAMETER", "Unknown resource.");
                 }
-                else if (!Authenticated(context.Request.Headers["X-DocuSign-Authentication"]))
+                else if (!Authenticated(context.Request.Headers["X-DocuSign-Authentication"], xml))
                 {
-                    Error(response, 401, "USER_AUTHENTICATION_FAILED", "One or both of Username and Password are invalid.");
+                    Error(response, xml, 401, "USER_AUTHENTICATION_FAILED", "One or both of Username and Password are invalid.");
+                }
+                else if (xml)
+                {
+                    RouteXml(response, context.Request.HttpMethod, path.Skip(2).ToArray(), context.Request.QueryString);
                 }
                 else
                 {
@@ -103,7 +111,7 @@ namespace DocuSignService
             }
             catch (Exception exception)
             {
-                Error(response, 400, "INVALID_REQUEST_BODY", exception.Message);
+                Error(response, xml, 400, "INVALID_REQUEST_BODY", exception.Message);
             }
             response.Close();
         }
@@ -125,7 +133,7 @@ namespace DocuSignService
             }
             if (path.Length < 3 || path[0] != "accounts" || path[2] != "envelopes" || path[1] != AccountId)
             {
-                Error(response, 404, "ACCOUNT_NOT_FOUND", "Unknown account or resource.");
+                Error(response, false, 404, "ACCOUNT_NOT_FOUND", "Unknown account or resource.");
                 return;
             }
             if (method == "POST" && path.Length == 3)
@@ -136,7 +144,7 @@ namespace DocuSignService
             StoredEnvelope envelope;
             if (!Envelopes.TryGetValue(path[3], out envelope))
             {
-                Error(response, 404, "ENVELOPE_DOES_NOT_EXIST", "The envelope specified either does not exist or you have no rights to it.");
+                Error(response, false, 404, "ENVELOPE_DOES_NOT_EXIST", "The envelope specified either does not exist or you have no rights to it.");
                 return;
             }
             if (method == "POST" && path.Length == 6 && path[4] == "views" && path[5] == "recipient")
@@ -145,7 +153,7 @@ namespace DocuSignService
                 JObject recipient = AllRecipients(envelope).FirstOrDefault(r => (string)r["clientUserId"] == request.ClientUserId && (string)r["name"] == request.UserName && (string)r["email"] == request.Email);
                 if (recipient == null)
                 {
-                    Error(response, 400, "UNKNOWN_ENVELOPE_RECIPIENT", "The recipient you have identified is not a valid recipient of the specified envelope.");
+                    Error(response, false, 400, "UNKNOWN_ENVELOPE_RECIPIENT", "The recipient you have identified is not a valid recipient of the specified envelope.");
                     return;
                 }
                 string url = _prefix + "signing/" + envelope.EnvelopeId + "/" + (string)recipient["recipientId"] + "?returnUrl=" + Uri.EscapeDataString(request.ReturnUrl ?? "");
@@ -157,14 +165,113 @@ namespace DocuSignService
                 var request = JsonConvert.DeserializeObject<ReturnUrlRequest>(body);
                 if (envelope.Status != "created")
                 {
-                    Error(response, 400, "ENVELOPE_INVALID_STATUS", "Only a draft envelope has a sender view.");
+                    Error(response, false, 400, "ENVELOPE_INVALID_STATUS", "Only a draft envelope has a sender view.");
                     return;
                 }
                 string url = _prefix + "sending/" + envelope.EnvelopeId + "?returnUrl=" + Uri.EscapeDataString(request.ReturnUrl ?? "");
                 Json(response, 201, new ViewUrl { Url = url });
                 return;
             }
-            Error(response, 404, "INVALID_REQUEST_PARAMETER", "Unknown resource.");
+            Error(response, false, 404, "INVALID_REQUEST_PARAMETER", "Unknown resource.");
+        }
+
+        private void RouteXml(HttpListenerResponse response, string method, string[] path, System.Collections.Specialized.NameValueCollection query)
+        {
+            // path: login_information | accounts/{accountId}/envelopes[/{envelopeId}/{documents|recipients}]
+            if (method == "GET" && path.Length == 1 && path[0] == "login_information")
+            {
+                Xml(response, 200, "loginInformation", writer =>
+                {
+                    writer.WriteStartElement("loginAccounts");
+                    writer.WriteStartElement("loginAccount");
+                    writer.WriteElementString("accountId", AccountId);
+                    writer.WriteElementString("name", _username);
+                    writer.WriteElementString("isDefault", "true");
+                    writer.WriteElementString("baseUrl", _prefix + "restapi/v2/accounts/" + AccountId);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                });
+                return;
+            }
+            if (method != "GET" || path.Length < 3 || path[0] != "accounts" || path[2] != "envelopes" || path[1] != AccountId)
+            {
+                Error(response, true, 404, "ACCOUNT_NOT_FOUND", "Unknown account or resource.");
+                return;
+            }
+            if (path.Length == 3)
+            {
+                DateTime fromDate = query["from_date"] == null ? DateTime.MinValue : DateTime.ParseExact(query["from_date"], "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                var found = Envelopes.Values.Where(e => e.StatusChangedDateTime.Date >= fromDate
+                    && (query["envelopeId"] == null || e.EnvelopeId == query["envelopeId"])
+                    && (query["status"] == null || e.Status == query["status"])).OrderBy(e => e.StatusChangedDateTime);
+                Xml(response, 200, "envelopesInformation", writer =>
+                {
+                    writer.WriteStartElement("envelopes");
+                    foreach (StoredEnvelope envelope in found)
+                    {
+                        writer.WriteStartElement("envelope");
+                        writer.WriteElementString("certificateUri", "/envelopes/" + envelope.EnvelopeId + "/documents/certificate");
+                        writer.WriteElementString("documentsCombinedUri", "/envelopes/" + envelope.EnvelopeId + "/documents/combined");
+                        writer.WriteElementString("envelopeId", envelope.EnvelopeId);
+                        writer.WriteElementString("status", envelope.Status);
+                        writer.WriteElementString("statusChangedDateTime", envelope.StatusChangedDateTime.ToString("o"));
+                        writer.WriteEndElement();
+                    }
+                    writer.WriteEndElement();
+                });
+                return;
+            }
+            StoredEnvelope stored;
+            if (!Envelopes.TryGetValue(path[3], out stored))
+            {
+                Error(response, true, 404, "ENVELOPE_DOES_NOT_EXIST", "The envelope specified either does not exist or you have no rights to it.");
+            }
+            else if (path.Length == 5 && path[4] == "documents")
+            {
+                List<Document> documents = stored.Definition.Documents ?? new List<Document>();
+                Xml(response, 200, "envelopeDocuments", writer =>
+                {
+                    for (int index = 0; index < documents.Count; index++)
+                    {
+                        Document document = documents[index];
+                        string content = Encoding.GetEncoding("ISO-8859-1").GetString(Convert.FromBase64String(document.DocumentBase64 ?? ""));
+                        writer.WriteStartElement("envelopeDocument");
+                        writer.WriteElementString("documentId", document.DocumentId);
+                        writer.WriteElementString("name", document.Name);
+                        writer.WriteElementString("order", document.Order ?? (index + 1).ToString());
+                        writer.WriteElementString("pages", Regex.Matches(content, @"/Type\s*/Page(?![A-Za-z])").Count.ToString());
+                        writer.WriteElementString("type", "content");
+                        writer.WriteElementString("uri", "/envelopes/" + stored.EnvelopeId + "/documents/" + document.DocumentId);
+                        writer.WriteEndElement();
+                    }
+                });
+            }
+            else if (path.Length == 5 && path[4] == "recipients")
+            {
+                Xml(response, 200, "recipients", writer =>
+                {
+                    foreach (JProperty group in RecipientGroups(JObject.FromObject(stored.Definition.Recipients ?? new Recipients())))
+                    {
+                        writer.WriteStartElement(group.Name);
+                        foreach (JObject recipient in group.Value.Children<JObject>())
+                        {
+                            // signers -> signer, carbonCopies -> carbonCopy, certifiedDeliveries -> certifiedDelivery
+                            writer.WriteStartElement(Regex.Replace(group.Name, "ies$|s$", m => m.Value == "ies" ? "y" : ""));
+                            foreach (string field in new[] { "recipientId", "recipientIdGuid", "requireIdLookup", "routingOrder", "status", "userId", "email", "name" })
+                            {
+                                writer.WriteElementString(field, (string)recipient[field] ?? (field == "requireIdLookup" ? "false" : ""));
+                            }
+                            writer.WriteElementString("isBulkRecipient", "false");
+                            writer.WriteEndElement();
+                        }
+                        writer.WriteEndElement();
+                    }
+                });
+            }
+            else
+            {
+                Error(response, true, 404, "INVALID_REQUEST_PARAMETER", "Unknown resource.");
+            }
         }
 
         private EnvelopeSummary CreateEnvelope(JObject definition)
@@ -204,10 +311,22 @@ namespace DocuSignService
             return RecipientGroups(JObject.FromObject(envelope.Definition.Recipients ?? new Recipients())).SelectMany(g => g.Value.Children<JObject>());
         }
 
-        private bool Authenticated(string header)
+        /// <summary>
+        /// Checks the legacy header: JSON with HTML-encoded values for v2.1, an XML
+        /// DocuSignCredentials block for v2 (whose parsing already decodes the values).
+        /// </summary>
+        private bool Authenticated(string header, bool xml)
         {
             try
             {
+                if (xml)
+                {
+                    var document = new XmlDocument();
+                    document.LoadXml(header);
+                    XmlElement root = document.DocumentElement;
+                    return root.Name == "DocuSignCredentials" && root["Username"].InnerText == _username
+                        && root["Password"].InnerText == _password && root["IntegratorKey"].InnerText == _integratorKey;
+                }
                 JObject credentials = JObject.Parse(header);
                 return HttpUtility.HtmlDecode((string)credentials["Username"]) == _username
                     && HttpUtility.HtmlDecode((string)credentials["Password"]) == _password
@@ -224,9 +343,30 @@ namespace DocuSignService
             Write(response, status, "application/json", JsonConvert.SerializeObject(value, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
         }
 
-        private static void Error(HttpListenerResponse response, int status, string errorCode, string message)
+        private static void Error(HttpListenerResponse response, bool xml, int status, string errorCode, string message)
         {
+            if (xml)
+            {
+                Xml(response, status, "errorDetails", writer =>
+                {
+                    writer.WriteElementString("errorCode", errorCode);
+                    writer.WriteElementString("message", message);
+                });
+                return;
+            }
             Json(response, status, new ErrorDetails { ErrorCode = errorCode, Message = message });
+        }
+
+        private static void Xml(HttpListenerResponse response, int status, string root, Action<XmlWriter> content)
+        {
+            var text = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+            {
+                writer.WriteStartElement(root);
+                content(writer);
+                writer.WriteEndElement();
+            }
+            Write(response, status, "application/xml", text.ToString());
         }
 
         private static void Write(HttpListenerResponse response, int status, string contentType, string text)
