@@ -2929,8 +2929,7 @@ namespace DocuSignConnector
 
                     envDef.Documents.Add(currentDocuSignDocument);
 
-                    // After the loop this counter is the document count plus one. For example, two
-                    // documents leave 3, which is the value passed to LogTransaction.
+                    // After the loop this counter is the document count plus one.
                     documentIdCounter = documentIdCounter + 1;
                 }
 
@@ -3050,7 +3049,7 @@ namespace DocuSignConnector
                     // Logging happens after the envelope exists. A logging error jumps to the
                     // catch, so the action reports ErrorStop although the envelope was already
                     // created.
-                    LogTransaction(properties, recipients, envelopeSummary.EnvelopeId, emailSubject, emailBody, embedded, documentIdCounter);
+                    LogTransaction(properties, recipients, envelopeSummary.EnvelopeId, emailSubject, emailBody, embedded, documentIdCounter - 1);
                 }
 
                 // Add Messages to Design

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using DocuSignConnector;
 using Intelledox.Action;
@@ -17,6 +19,20 @@ namespace DocuSignConnector.Tests
     {
         /// <summary>The business unit the data source falls back to outside a web request.</summary>
         public static readonly Guid DataSourceBusinessUnit = new Guid("0CC2007E-3344-4059-B368-9BAD2B9BD42B");
+
+        /// <summary>
+        /// Under Mono the first use of System.Web (HttpUtility, as the action's login makes) swaps
+        /// the configuration system for its web one, which in the test AppDomain no longer reads
+        /// this assembly's config file. The host reads its own config, so the original system is
+        /// put back once System.Web has made that swap.
+        /// </summary>
+        static Host()
+        {
+            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object original = configSystem?.GetValue(null);
+            System.Web.HttpUtility.HtmlEncode("");
+            configSystem?.SetValue(null, original);
+        }
 
         public static int FreePort()
         {
