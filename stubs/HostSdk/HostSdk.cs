@@ -34,8 +34,6 @@ namespace Intelledox.Model
     {
         public enum LogCategory
         {
-            Information,
-            Warning,
             Error
         }
     }
@@ -61,9 +59,7 @@ namespace Intelledox.QAWizard
 {
     public enum MessageLevel
     {
-        Information,
-        Warning,
-        Error
+        Information
     }
 
     public class Message
