@@ -47,6 +47,11 @@ namespace Intelledox.Model
         public int SortOrder { get; set; }
         public string DefaultValue { get; set; }
         public string ElementValue { get; set; }
+
+        internal ConnectorSettingsElementType Copy()
+        {
+            return (ConnectorSettingsElementType)MemberwiseClone();
+        }
     }
 
     /// <summary>One business unit's elements of one settings type, indexed by element Guid.</summary>
@@ -189,7 +194,7 @@ namespace Intelledox.Controller
         {
             lock (_registered)
             {
-                _registered[elementId] = new ConnectorSettingsElementType { Id = elementId, SettingsTypeId = settingsTypeId, Name = name, IsPassword = isPassword, SortOrder = sortOrder, DefaultValue = defaultValue };
+                _registered[elementId] = new ConnectorSettingsElementType { Id = elementId, SettingsTypeId = settingsTypeId, Name = name, IsPassword = isPassword, SortOrder = sortOrder, DefaultValue = defaultValue, ElementValue = defaultValue };
             }
         }
 
@@ -210,7 +215,7 @@ namespace Intelledox.Controller
                 {
                     if (element.SettingsTypeId == settingsTypeId && !collection.ContainsKey(element.Id))
                     {
-                        collection[element.Id] = new ConnectorSettingsElementType { Id = element.Id, SettingsTypeId = settingsTypeId, Name = element.Name, IsPassword = element.IsPassword, SortOrder = element.SortOrder, DefaultValue = element.DefaultValue, ElementValue = element.DefaultValue };
+                        collection[element.Id] = element.Copy();
                     }
                 }
                 return collection;
