@@ -66,21 +66,20 @@ namespace Example
             return result.Result == ActionResultType.OK ? 0 : 1;
         }
 
-        /// <summary>"[Attribute name]" lines, each followed by that attribute's value lines.</summary>
-        private static Dictionary<string, string> ReadInputs(string path)
+        /// <summary>"[Attribute name]" lines, each followed by that attribute's value lines; in file order, one input a block, so a name may repeat.</summary>
+        private static List<KeyValuePair<string, string>> ReadInputs(string path)
         {
-            var inputs = new Dictionary<string, string>();
-            string name = null;
+            var inputs = new List<KeyValuePair<string, string>>();
             foreach (string line in File.ReadAllLines(path))
             {
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    name = line.Substring(1, line.Length - 2);
-                    inputs[name] = "";
+                    inputs.Add(new KeyValuePair<string, string>(line.Substring(1, line.Length - 2), ""));
                 }
-                else if (name != null && line.Trim().Length > 0)
+                else if (inputs.Count > 0 && line.Trim().Length > 0)
                 {
-                    inputs[name] += (inputs[name].Length > 0 ? "\n" : "") + line;
+                    var last = inputs[inputs.Count - 1];
+                    inputs[inputs.Count - 1] = new KeyValuePair<string, string>(last.Key, (last.Value.Length > 0 ? last.Value + "\n" : "") + line);
                 }
             }
             return inputs;
