@@ -3290,7 +3290,9 @@ namespace DocuSignConnector
             Configuration configuration = new Configuration(apiClient);
             // The legacy DocuSign authentication header is a JSON object with username, password
             // and integrator key. It is sent on every call made with this configuration.
-            string authHeader = "{\"Username\":\"" + HttpUtility.HtmlEncode(username) + "\", \"Password\":\"" + HttpUtility.HtmlEncode(password) + "\", \"IntegratorKey\":\"" + HttpUtility.HtmlEncode(integratorKey) + "\"}";
+            // Each value is written as a JSON string, so quotes, backslashes and characters such
+            // as & or < reach the service as typed.
+            string authHeader = "{\"Username\":" + JsonConvert.ToString(username) + ", \"Password\":" + JsonConvert.ToString(password) + ", \"IntegratorKey\":" + JsonConvert.ToString(integratorKey) + "}";
             configuration.AddDefaultHeader("X-DocuSign-Authentication", authHeader);
             return configuration;
         }

@@ -59,13 +59,25 @@ namespace DocuSignConnector.Tests
         }
 
         [Fact]
-        public void RunWithWrongPasswordStopsOnLogin()
+        public void RunWithWrongPasswordStopsOnLoginAndTheRightOneIsSentAsWritten()
         {
             Host.SetSettings(_businessUnit, Host.Settings(_url, "wrong"));
             var properties = Inputs("signature = 1,100,100");
             Assert.Equal(ActionResultType.ErrorStop, Host.Run(properties).Result);
             Assert.StartsWith("Send to DocuSign Action Error: \"DocuSign login failed", Assert.Single(properties.Messages));
             Assert.Empty(_server.Envelopes);
+
+            string url;
+            DocuSignServer server = Host.StartDocuSign(out url, "p&ss<\"word\">");
+            try
+            {
+                Host.SetSettings(_businessUnit, Host.Settings(url, "p&ss<\"word\">"));
+                Assert.Equal(ActionResultType.OK, Host.Run(Inputs("signature = 1,100,100")).Result);
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
 
         [Fact]

@@ -21,9 +21,9 @@ namespace DocuSignConnector.Tests
         public static readonly Guid DataSourceBusinessUnit = new Guid("0CC2007E-3344-4059-B368-9BAD2B9BD42B");
 
         /// <summary>
-        /// Under Mono the first use of System.Web (HttpUtility, as the action's login makes) swaps
-        /// the configuration system for its web one, which in the test AppDomain no longer reads
-        /// this assembly's config file. The host reads its own config, so the original system is
+        /// Under Mono the first use of System.Web (HttpUtility, as the data source's requests make)
+        /// swaps the configuration system for its web one, which in the test AppDomain no longer
+        /// reads this assembly's config file. The host reads its own config, so the original system is
         /// put back once System.Web has made that swap.
         /// </summary>
         static Host()
@@ -44,10 +44,10 @@ namespace DocuSignConnector.Tests
         }
 
         /// <summary>Starts the DocuSign stand-in on a free port, knowing the credentials that Settings gives.</summary>
-        public static DocuSignService.DocuSignServer StartDocuSign(out string url)
+        public static DocuSignService.DocuSignServer StartDocuSign(out string url, string password = "secret")
         {
             url = "http://127.0.0.1:" + FreePort() + "/";
-            var server = new DocuSignService.DocuSignServer(url, "ann@example.com", "secret", "key-1");
+            var server = new DocuSignService.DocuSignServer(url, "ann@example.com", password, "key-1");
             server.Start();
             return server;
         }

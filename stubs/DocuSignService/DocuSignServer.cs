@@ -12,7 +12,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web;
 using System.Xml;
 using DocuSign.eSign.Model;
 using Newtonsoft.Json;
@@ -312,8 +311,7 @@ namespace DocuSignService
         }
 
         /// <summary>
-        /// Checks the legacy header: JSON with HTML-encoded values for v2.1, an XML
-        /// DocuSignCredentials block for v2 (whose parsing already decodes the values).
+        /// Checks the legacy header: JSON for v2.1, an XML DocuSignCredentials block for v2.
         /// </summary>
         private bool Authenticated(string header, bool xml)
         {
@@ -328,9 +326,8 @@ namespace DocuSignService
                         && root["Password"].InnerText == _password && root["IntegratorKey"].InnerText == _integratorKey;
                 }
                 JObject credentials = JObject.Parse(header);
-                return HttpUtility.HtmlDecode((string)credentials["Username"]) == _username
-                    && HttpUtility.HtmlDecode((string)credentials["Password"]) == _password
-                    && HttpUtility.HtmlDecode((string)credentials["IntegratorKey"]) == _integratorKey;
+                return (string)credentials["Username"] == _username && (string)credentials["Password"] == _password
+                    && (string)credentials["IntegratorKey"] == _integratorKey;
             }
             catch (Exception)
             {
