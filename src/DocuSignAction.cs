@@ -1644,7 +1644,7 @@ namespace DocuSignConnector
                                 string[] parameters = ProcessTabParameters(currentDictionary[textTabLabel], "text", "::", 4);
 
                                 // Check length of parameters
-                                if (parameters.Length < 1 || parameters.Length > 4)
+                                if (parameters.Length < 2 || parameters.Length > 4)
                                 {
                                     throw new System.ApplicationException("Please check structure of Text Tab in Design. text{number} = location :: value :: name :: optional parameters");
                                 }
@@ -3361,11 +3361,12 @@ namespace DocuSignConnector
         private void LogTransaction(ActionProperties properties, List<Dictionary<string, string>> signers, string envelopeId, string emailSubject, string emailBody, bool embedded, int documentCounter)
         {
             // Obtain Infiniti DB Connection string
+            SqlConnection sqlConnection = null;
             try
             {
                 // The stored connection string is in OLE DB form. SqlConnection rejects the
                 // Provider keyword, so it is removed first.
-                SqlConnection sqlConnection = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;", ""));
+                sqlConnection = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;", ""));
                 sqlConnection.Open();
                 SqlCommand sqlCommand = new SqlCommand();
                 sqlCommand.Connection = sqlConnection;
@@ -3406,6 +3407,11 @@ namespace DocuSignConnector
                 // Any database error becomes an ApplicationException carrying the full exception
                 // text.
                 throw new System.ApplicationException("Not possible to record Log in Infiniti DB: " + exception.ToString());
+            }
+            finally
+            {
+                // Also releases the connection when a call above throws.
+                sqlConnection?.Dispose();
             }
         }
 

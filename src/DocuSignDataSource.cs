@@ -194,10 +194,12 @@ namespace DocuSignConnector
                 var url = (settings.URL.TrimEnd('/') + "/").TrimEnd('/');
                 const string verb = "GET";
 
-                var response = (HttpWebResponse)InitializeRequest(url + "/restapi/v2/login_information", verb, null, username, password, integratorKey).GetResponse();
-                if (response.StatusCode == HttpStatusCode.OK)
-                    return true;
-                else if (response.StatusCode == HttpStatusCode.Forbidden) { DatasourceProvider.LogEvent("Forbidden Error: DocuSign", Intelledox.Model.Log.LogCategory.Error); }
+                using (var response = (HttpWebResponse)InitializeRequest(url + "/restapi/v2/login_information", verb, null, username, password, integratorKey).GetResponse())
+                {
+                    if (response.StatusCode == HttpStatusCode.OK)
+                        return true;
+                    else if (response.StatusCode == HttpStatusCode.Forbidden) { DatasourceProvider.LogEvent("Forbidden Error: DocuSign", Intelledox.Model.Log.LogCategory.Error); }
+                }
             }
             catch (Exception ex)
             {
@@ -292,8 +294,9 @@ namespace DocuSignConnector
                 using (WebResponse errorResponse = ex.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)errorResponse;
-                    using (Stream data = errorResponse.GetResponseStream())
-                        new StreamReader(data).ReadToEnd();
+                    // With no response (a DNS failure or timeout) the exception itself is logged.
+                    using (Stream data = errorResponse?.GetResponseStream())
+                        DatasourceProvider.LogEvent(data == null ? ex.ToString() : new StreamReader(data).ReadToEnd(), Intelledox.Model.Log.LogCategory.Error);
                 }
             }
             return result;
@@ -343,8 +346,8 @@ namespace DocuSignConnector
                     {
                         // An unparsable fromDate falls back to one month ago today. In January
                         // this wraps to December of the previous year, so 10 Jan 2024 becomes
-                        // 12/10/2023. A day such as the 31st can produce a date that does not
-                        // exist in the earlier month.
+                        // 12/10/2023. A day past the end of the earlier month, as on 31 March 2024,
+                        // becomes that month's last day (2/29/2024).
                         tmpMonth = DateTime.Now.Month;
                         tmpDay = DateTime.Now.Day;
                         tmpYear = DateTime.Now.Year;
@@ -357,6 +360,7 @@ namespace DocuSignConnector
                             tmpMonth = 12;
                             tmpYear -= 1;
                         }
+                        tmpDay = Math.Min(tmpDay, DateTime.DaysInMonth(tmpYear, tmpMonth));
 
                         url = url + "from_date=" + tmpMonth.ToString() + "%2F" + tmpDay.ToString() + "%2F" + tmpYear.ToString();
                     }
@@ -424,8 +428,9 @@ namespace DocuSignConnector
                 using (WebResponse errorResponse = ex.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)errorResponse;
-                    using (Stream data = errorResponse.GetResponseStream())
-                        new StreamReader(data).ReadToEnd();
+                    // With no response (a DNS failure or timeout) the exception itself is logged.
+                    using (Stream data = errorResponse?.GetResponseStream())
+                        DatasourceProvider.LogEvent(data == null ? ex.ToString() : new StreamReader(data).ReadToEnd(), Intelledox.Model.Log.LogCategory.Error);
                 }
             }
             catch (Exception ex)
@@ -516,8 +521,9 @@ namespace DocuSignConnector
                 using (WebResponse errorResponse = ex.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)errorResponse;
-                    using (Stream data = errorResponse.GetResponseStream())
-                        new StreamReader(data).ReadToEnd();
+                    // With no response (a DNS failure or timeout) the exception itself is logged.
+                    using (Stream data = errorResponse?.GetResponseStream())
+                        DatasourceProvider.LogEvent(data == null ? ex.ToString() : new StreamReader(data).ReadToEnd(), Intelledox.Model.Log.LogCategory.Error);
                 }
             }
 
