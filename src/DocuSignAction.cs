@@ -47,7 +47,7 @@ namespace DocuSignConnector
         private System.Guid _outputAttribute_EmbedSignerUrl = new System.Guid("8F0D6F1E-7CC6-4EC2-826C-10BD48A5BAA8");
         private System.Guid _outputAttribute_EnvelopeId = new System.Guid("2D89150D-1E59-48E7-85F5-CE9358277A10");
         private const string EMBED_SIGNER_URL = "Embedded Signer URL";
-        private const string ENVEOPE_ID = "Envelope Id";
+        private const string ENVELOPE_ID = "Envelope Id";
         /// <summary>
         /// "\r\n" comes first so Windows line endings split once and do not leave an empty line
         /// between entries.
@@ -78,7 +78,7 @@ namespace DocuSignConnector
 
             // Register Action Outputs
             base.RegisterActionOutput(ActionTypeID(), _outputAttribute_EmbedSignerUrl, EMBED_SIGNER_URL);
-            base.RegisterActionOutput(ActionTypeID(), _outputAttribute_EnvelopeId, ENVEOPE_ID);
+            base.RegisterActionOutput(ActionTypeID(), _outputAttribute_EnvelopeId, ENVELOPE_ID);
         }
 
         public override Guid ActionTypeID()
@@ -150,10 +150,10 @@ namespace DocuSignConnector
                     else if (input.ElementTypeId == _attribute_Agent)
                     {
                         string[] splitAgent = Regex.Split(input.OutputValue, SPLITPATTERN);
-                        Dictionary<string, string> agentPorcessed = ExtractKeyValue(splitAgent, "Agent");
-                        agentPorcessed.Add("type", "agent");
-                        CheckRecipientData(agentPorcessed, "Agent");
-                        recipients.Add(agentPorcessed);
+                        Dictionary<string, string> agentProcessed = ExtractKeyValue(splitAgent, "Agent");
+                        agentProcessed.Add("type", "agent");
+                        CheckRecipientData(agentProcessed, "Agent");
+                        recipients.Add(agentProcessed);
                     }
                     else if (input.ElementTypeId == _attribute_CarbonCopy)
                     {
@@ -190,10 +190,10 @@ namespace DocuSignConnector
                     else if (input.ElementTypeId == _attribute_Intermediary)
                     {
                         string[] splitIntermediary = Regex.Split(input.OutputValue, SPLITPATTERN);
-                        Dictionary<string, string> intermediartProcesed = ExtractKeyValue(splitIntermediary, "Intermediary");
-                        intermediartProcesed.Add("type", "intermediary");
-                        CheckRecipientData(intermediartProcesed, "Intermediary");
-                        recipients.Add(intermediartProcesed);
+                        Dictionary<string, string> intermediaryProcessed = ExtractKeyValue(splitIntermediary, "Intermediary");
+                        intermediaryProcessed.Add("type", "intermediary");
+                        CheckRecipientData(intermediaryProcessed, "Intermediary");
+                        recipients.Add(intermediaryProcessed);
                     }
                     else if (input.ElementTypeId == _attribute_supplemental)
                     {
@@ -248,7 +248,7 @@ namespace DocuSignConnector
                 {
                     Dictionary<string, string> currentDictionary = recipients[recipientsDictionaryCounter];
 
-                    string receipientType = currentDictionary["type"];
+                    string recipientType = currentDictionary["type"];
 
                     // Process tab names starting with radiobutton
                     foreach (KeyValuePair<string, string> pair in currentDictionary)
@@ -296,7 +296,7 @@ namespace DocuSignConnector
                     }
 
                     // Process Signers
-                    if (receipientType == "signer")
+                    if (recipientType == "signer")
                     {
                         // Check if we have Signers already or is the first
                         if (envDef.Recipients.Signers == null)
@@ -558,7 +558,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        signHere.TabLabel = optionalProperties["tablabel"].ToString();
+                                        signHere.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -609,7 +609,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        dateSigned.TabLabel = optionalProperties["tablabel"].ToString();
+                                        dateSigned.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -670,7 +670,7 @@ namespace DocuSignConnector
 
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        initialHere.TabLabel = optionalProperties["tablabel"].ToString();
+                                        initialHere.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -721,7 +721,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        company.TabLabel = optionalProperties["tablabel"].ToString();
+                                        company.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -772,7 +772,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        title.TabLabel = optionalProperties["tablabel"].ToString();
+                                        title.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -819,7 +819,7 @@ namespace DocuSignConnector
                                 Dictionary<string, string> optionalProperties = ProcessProperties(parameters[1], ',');
                                 if (optionalProperties.ContainsKey("tablabel"))
                                 {
-                                    approve.TabLabel = optionalProperties["tablabel"].ToString();
+                                    approve.TabLabel = optionalProperties["tablabel"];
                                 }
                             }
 
@@ -865,7 +865,7 @@ namespace DocuSignConnector
                                 Dictionary<string, string> optionalProperties = ProcessProperties(parameters[1], ',');
                                 if (optionalProperties.ContainsKey("tablabel"))
                                 {
-                                    decline.TabLabel = optionalProperties["tablabel"].ToString();
+                                    decline.TabLabel = optionalProperties["tablabel"];
                                 }
                             }
 
@@ -915,7 +915,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        firstName.TabLabel = optionalProperties["tablabel"].ToString();
+                                        firstName.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -967,7 +967,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        lastName.TabLabel = optionalProperties["tablabel"].ToString();
+                                        lastName.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -1018,7 +1018,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        fullName.TabLabel = optionalProperties["tablabel"].ToString();
+                                        fullName.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -1080,15 +1080,15 @@ namespace DocuSignConnector
                                         Dictionary<string, string> optionalProperties = ProcessProperties(parameters[3], ',');
                                         if (optionalProperties.ContainsKey("conditionalparentlabel"))
                                         {
-                                            noteTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"].ToString();
+                                            noteTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"];
                                         }
                                         if (optionalProperties.ContainsKey("conditionalparentvalue"))
                                         {
-                                            noteTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"].ToString();
+                                            noteTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"];
                                         }
                                         if (optionalProperties.ContainsKey("tablabel"))
                                         {
-                                            noteTab.TabLabel = optionalProperties["tablabel"].ToString();
+                                            noteTab.TabLabel = optionalProperties["tablabel"];
                                         }
                                     }
                                 }
@@ -1139,7 +1139,7 @@ namespace DocuSignConnector
                                     Dictionary<string, string> optionalProperties = ProcessProperties(parameters[2], ',');
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        signerAttachment.TabLabel = optionalProperties["tablabel"].ToString();
+                                        signerAttachment.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -1213,12 +1213,12 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("conditionalparentlabel"))
                                         {
-                                            radioGroupTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"].ToString();
+                                            radioGroupTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"];
                                         }
 
                                         if (optionalProperties.ContainsKey("conditionalparentvalue"))
                                         {
-                                            radioGroupTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"].ToString();
+                                            radioGroupTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"];
                                         }
 
                                         if (optionalProperties.ContainsKey("requireall"))
@@ -1315,12 +1315,12 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("conditionalparentlabel"))
                                         {
-                                            checkbox.ConditionalParentLabel = optionalProperties["conditionalparentlabel"].ToString();
+                                            checkbox.ConditionalParentLabel = optionalProperties["conditionalparentlabel"];
                                         }
 
                                         if (optionalProperties.ContainsKey("conditionalparentvalue"))
                                         {
-                                            checkbox.ConditionalParentValue = optionalProperties["conditionalparentvalue"].ToString();
+                                            checkbox.ConditionalParentValue = optionalProperties["conditionalparentvalue"];
                                         }
 
                                         if (optionalProperties.ContainsKey("locked"))
@@ -1352,7 +1352,7 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("tablabel"))
                                         {
-                                            checkbox.TabLabel = optionalProperties["tablabel"].ToString();
+                                            checkbox.TabLabel = optionalProperties["tablabel"];
                                         }
 
                                         if (optionalProperties.ContainsKey("shared"))
@@ -1537,12 +1537,12 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("conditionalparentlabel"))
                                         {
-                                            listTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"].ToString();
+                                            listTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"];
                                         }
 
                                         if (optionalProperties.ContainsKey("conditionalparentvalue"))
                                         {
-                                            listTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"].ToString();
+                                            listTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"];
                                         }
 
                                         if (optionalProperties.ContainsKey("requireall"))
@@ -1551,7 +1551,7 @@ namespace DocuSignConnector
                                             {
                                                 throw new System.ApplicationException("Error processing requireAll optional parameter for DropDownList Tab");
                                             }
-                                            listTab.RequireAll = optionalProperties["requireall"].ToString();
+                                            listTab.RequireAll = optionalProperties["requireall"];
                                             // requireall forces the list to be shared. An explicit
                                             // shared option, processed afterwards, overrides this.
                                             listTab.Shared = "true";
@@ -1563,12 +1563,12 @@ namespace DocuSignConnector
                                             {
                                                 throw new System.ApplicationException("Error processing required optional parameter for DropDownList Tab");
                                             }
-                                            listTab.Required = optionalProperties["required"].ToString();
+                                            listTab.Required = optionalProperties["required"];
                                         }
 
                                         if (optionalProperties.ContainsKey("defaultvalue"))
                                         {
-                                            listTab.Value = optionalProperties["defaultvalue"].ToString();
+                                            listTab.Value = optionalProperties["defaultvalue"];
                                         }
 
 
@@ -1583,7 +1583,7 @@ namespace DocuSignConnector
                                             // the signer would face a locked list with no value.
                                             if (optionalProperties.ContainsKey("defaultvalue"))
                                             {
-                                                listTab.Locked = optionalProperties["locked"].ToString();
+                                                listTab.Locked = optionalProperties["locked"];
                                             }
                                             else
                                             {
@@ -1594,7 +1594,7 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("tablabel"))
                                         {
-                                            listTab.TabLabel = optionalProperties["tablabel"].ToString();
+                                            listTab.TabLabel = optionalProperties["tablabel"];
                                         }
 
                                         if (optionalProperties.ContainsKey("shared"))
@@ -1694,19 +1694,19 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("conditionalparentlabel"))
                                         {
-                                            textTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"].ToString();
+                                            textTab.ConditionalParentLabel = optionalProperties["conditionalparentlabel"];
                                         }
 
                                         if (optionalProperties.ContainsKey("conditionalparentvalue"))
                                         {
-                                            textTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"].ToString();
+                                            textTab.ConditionalParentValue = optionalProperties["conditionalparentvalue"];
                                         }
 
                                         if (optionalProperties.ContainsKey("requireall"))
                                         {
                                             if (Boolean.TryParse(optionalProperties["requireall"], out requireAll))
                                             {
-                                                textTab.RequireAll = optionalProperties["requireall"].ToString();
+                                                textTab.RequireAll = optionalProperties["requireall"];
                                                 // requireall forces the field to be shared. Unlike
                                                 // the other flags, a non-boolean requireall is
                                                 // ignored instead of stopping the action.
@@ -1802,7 +1802,7 @@ namespace DocuSignConnector
 
                                         if (optionalProperties.ContainsKey("tablabel"))
                                         {
-                                            textTab.TabLabel = optionalProperties["tablabel"].ToString();
+                                            textTab.TabLabel = optionalProperties["tablabel"];
                                         }
                                     }
                                 }
@@ -1855,7 +1855,7 @@ namespace DocuSignConnector
 
                                     if (optionalProperties.ContainsKey("currency"))
                                     {
-                                        formulaTab.PaymentDetails.CurrencyCode = optionalProperties["currency"].ToString();
+                                        formulaTab.PaymentDetails.CurrencyCode = optionalProperties["currency"];
                                     }
 
                                     if (optionalProperties.ContainsKey("total"))
@@ -1863,7 +1863,7 @@ namespace DocuSignConnector
                                         // The total is multiplied by 100 in the formula, so
                                         // total=12.50 evaluates to 1250, an amount in the
                                         // currency's smallest unit.
-                                        formulaTab.Formula = optionalProperties["total"].ToString() + "*100";
+                                        formulaTab.Formula = optionalProperties["total"] + "*100";
                                     }
                                     else
                                     {
@@ -1873,12 +1873,12 @@ namespace DocuSignConnector
 
                                     if (optionalProperties.ContainsKey("decimalplaces"))
                                     {
-                                        formulaTab.RoundDecimalPlaces = optionalProperties["decimalplaces"].ToString();
+                                        formulaTab.RoundDecimalPlaces = optionalProperties["decimalplaces"];
                                     }
 
                                     if (optionalProperties.ContainsKey("tablabel"))
                                     {
-                                        formulaTab.TabLabel = optionalProperties["tablabel"].ToString();
+                                        formulaTab.TabLabel = optionalProperties["tablabel"];
                                     }
                                 }
                             }
@@ -1906,7 +1906,7 @@ namespace DocuSignConnector
                         // Add recipient
                         envDef.Recipients.Signers.Add(signer);
                     }
-                    else if (receipientType == "agent")
+                    else if (recipientType == "agent")
                     {
                         // Check if we already have agents or is the first
                         if (envDef.Recipients.Agents == null)
@@ -2084,7 +2084,7 @@ namespace DocuSignConnector
                         // Add recipient
                         envDef.Recipients.Agents.Add(agent);
                     }
-                    else if (receipientType == "carboncopy")
+                    else if (recipientType == "carboncopy")
                     {
                         // Check if we already have carbon copies or is the first
                         if (envDef.Recipients.CarbonCopies == null)
@@ -2210,7 +2210,7 @@ namespace DocuSignConnector
                         // Add recipient
                         envDef.Recipients.CarbonCopies.Add(carbonCopy);
                     }
-                    else if (receipientType == "certifieddelivery")
+                    else if (recipientType == "certifieddelivery")
                     {
                         // Check if we already have certified deliveries or is the first
                         if (envDef.Recipients.CertifiedDeliveries == null)
@@ -2386,7 +2386,7 @@ namespace DocuSignConnector
                         // Add recipient
                         envDef.Recipients.CertifiedDeliveries.Add(certifiedDelivery);
                     }
-                    else if (receipientType == "editor")
+                    else if (recipientType == "editor")
                     {
                         // Check if we already have editors or is the first
                         if (envDef.Recipients.Editors == null)
@@ -2562,7 +2562,7 @@ namespace DocuSignConnector
                         // Add recipient
                         envDef.Recipients.Editors.Add(editor);
                     }
-                    else if (receipientType == "inpersonsigner")
+                    else if (recipientType == "inpersonsigner")
                     {
                         // Check if we already have in person signers or is the first
                         if (envDef.Recipients.InPersonSigners == null)
@@ -2671,7 +2671,7 @@ namespace DocuSignConnector
 
                         envDef.Recipients.InPersonSigners.Add(inpersonsigner);
                     }
-                    else if (receipientType == "intermediary")
+                    else if (recipientType == "intermediary")
                     {
                         // Check if we already have intermediaries or is the first
                         if (envDef.Recipients.Intermediaries == null)
@@ -3033,11 +3033,11 @@ namespace DocuSignConnector
                 }
 
                 // The envelope id output is added on every successful path, embedded or not.
-                ActionOutput output2 = new ActionOutput();
-                output2.ID = _outputAttribute_EnvelopeId;
-                output2.Name = ENVEOPE_ID;
-                output2.Value = envelopeSummary.EnvelopeId;
-                outputs.Add(output2);
+                ActionOutput envelopeIdOutput = new ActionOutput();
+                envelopeIdOutput.ID = _outputAttribute_EnvelopeId;
+                envelopeIdOutput.Name = ENVELOPE_ID;
+                envelopeIdOutput.Value = envelopeSummary.EnvelopeId;
+                outputs.Add(envelopeIdOutput);
 
 
                 // Process Outputs
@@ -3085,20 +3085,20 @@ namespace DocuSignConnector
         /// <summary>
         /// The type name is used only to build the error text.
         /// </summary>
-        private void CheckRecipientData(Dictionary<string, string> recipientData, string reciepientType)
+        private void CheckRecipientData(Dictionary<string, string> recipientData, string recipientType)
         {
             // Name is mandatory for all
             if (!recipientData.ContainsKey("name") || string.IsNullOrWhiteSpace(recipientData["name"]))
             {
                 // Name and email are required for every recipient type, checked before any
                 // envelope work starts.
-                throw new System.ApplicationException(reciepientType + " requires name parameter and value, check Action properties in Design.");
+                throw new System.ApplicationException(recipientType + " requires name parameter and value, check Action properties in Design.");
             }
 
             // Email is mandatory for all
             if (!recipientData.ContainsKey("email") || string.IsNullOrWhiteSpace(recipientData["email"]))
             {
-                throw new System.ApplicationException(reciepientType + " requires email parameter and value, check Action properties in Design.");
+                throw new System.ApplicationException(recipientType + " requires email parameter and value, check Action properties in Design.");
             }
         }
 
@@ -3265,10 +3265,7 @@ namespace DocuSignConnector
         public Dictionary<string, string> ProcessProperties(string value, char splitChar)
         {
             string[] parameterSplitted = null;
-            string parameters = string.Empty;
 
-            // Separators escaped with ! are kept in values
-            Regex.Replace(value, @"\s", "");
             // Separators escaped as "!" plus the separator survive as literal characters inside a
             // value. They are swapped for a marker before the split and restored after it. For
             // example, "tablabel=a!,b,required=true" with ',' gives "tablabel=a,b" and
