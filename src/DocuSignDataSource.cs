@@ -81,13 +81,13 @@ namespace DocuSignConnector
                 if (!LicenseKeyController.HasModule(GetBusinessUnitGuid(), (IntelledoxModule)int.Parse(DocuSignConnectorSettings.GetLicenseKey())))
                     throw new IntelledoxDatasourceException("DocuSign License key not provided");
                 
-                                // Credentials always come from the business unit settings, so the
-                                // username and password passed in are ignored.
-                                var settings = DocuSignConnectorSettings.GetConnectorSettings(GetBusinessUnitGuid());
+                // Credentials always come from the business unit settings, so the username and
+                // password passed in are ignored.
+                var settings = DocuSignConnectorSettings.GetConnectorSettings(GetBusinessUnitGuid());
                 username = settings.Username;
-               password = settings.Password;
-               var integratorKey = settings.IntegratorKey;
-              var url = settings.URL.TrimEnd('/') + "/";    
+                password = settings.Password;
+                var integratorKey = settings.IntegratorKey;
+                var url = settings.URL.TrimEnd('/') + "/";
 
                 switch (query.ToLower().Trim())
                 {
@@ -189,9 +189,9 @@ namespace DocuSignConnector
                 var username = settings.Username;
                 password = settings.Password;
                 var integratorKey = settings.IntegratorKey;
-                // Adds one trailing slash and then removes it again, so the "/restapi" path below
-                // gets exactly one separator.
-                var url = (settings.URL.TrimEnd('/') + "/").TrimEnd('/');
+                // Trailing slashes are removed, so the "/restapi" path below gets exactly one
+                // separator.
+                var url = settings.URL.TrimEnd('/');
                 const string verb = "GET";
 
                 using (var response = (HttpWebResponse)InitializeRequest(url + "/restapi/v2/login_information", verb, null, username, password, integratorKey).GetResponse())
@@ -223,10 +223,10 @@ namespace DocuSignConnector
             DataTable result = new DataTable();
             string response = string.Empty;
             string envelopeId = string.Empty;
-            GetCriterialList(criteria).TryGetValue("envelopeId", out envelopeId);
+            GetCriteriaList(criteria).TryGetValue("envelopeId", out envelopeId);
             try
             {
-                url += ("restapi/v2/login_information");
+                url += "restapi/v2/login_information";
                 // The account baseUrl from login_information is the root for all envelope calls.
                 // The same credentials go with both requests.
                 url = ParseDataFromResponse(GetResponseBody(InitializeRequest(url, "GET", null, username, password, integratorKey)), "baseUrl");
@@ -293,7 +293,6 @@ namespace DocuSignConnector
             {
                 using (WebResponse errorResponse = ex.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)errorResponse;
                     // With no response (a DNS failure or timeout) the exception itself is logged.
                     using (Stream data = errorResponse?.GetResponseStream())
                         DatasourceProvider.LogEvent(data == null ? ex.ToString() : new StreamReader(data).ReadToEnd(), Intelledox.Model.Log.LogCategory.Error);
@@ -315,10 +314,10 @@ namespace DocuSignConnector
             string fromDate = string.Empty;
             try
             {
-                url += ("restapi/v2/login_information");
+                url += "restapi/v2/login_information";
                 scheme = ParseDataFromResponse(GetResponseBody(InitializeRequest(url, "GET", null, username, password, integratorKey)), "baseUrl");
 
-                Dictionary<string, string> criterialList = GetCriterialList(criteria);
+                Dictionary<string, string> criteriaList = GetCriteriaList(criteria);
                               
                 // The query string starts with "?". Each later parameter checks for it to choose
                 // between "" and "&" as the separator.
@@ -326,11 +325,11 @@ namespace DocuSignConnector
                 int tmpMonth = -1;
                 int tmpDay = -1;
                 int tmpYear = -1;
-                if (criterialList.TryGetValue("fromDate", out fromDate))
+                if (criteriaList.TryGetValue("fromDate", out fromDate))
                 {
                     DateTime date;
 
-                    if (DateTime.TryParse(fromDate, out date) == true)
+                    if (DateTime.TryParse(fromDate, out date))
                     {
                         tmpMonth = date.Month;
                         // Moves the start back one day, but not below the 1st. For example, 15
@@ -366,7 +365,7 @@ namespace DocuSignConnector
                     }
                 }
 
-                if (criterialList.TryGetValue("envelopeId", out envelopeId))
+                if (criteriaList.TryGetValue("envelopeId", out envelopeId))
                 {
                     if (url.EndsWith("?"))
                     {
@@ -377,7 +376,7 @@ namespace DocuSignConnector
                         url = url + "&envelopeId=" + envelopeId;
                     }
                 }
-                if (criterialList.TryGetValue("status", out status))
+                if (criteriaList.TryGetValue("status", out status))
                 {
                     if (url.EndsWith("?"))
                     {
@@ -427,7 +426,6 @@ namespace DocuSignConnector
             {
                 using (WebResponse errorResponse = ex.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)errorResponse;
                     // With no response (a DNS failure or timeout) the exception itself is logged.
                     using (Stream data = errorResponse?.GetResponseStream())
                         DatasourceProvider.LogEvent(data == null ? ex.ToString() : new StreamReader(data).ReadToEnd(), Intelledox.Model.Log.LogCategory.Error);
@@ -450,10 +448,10 @@ namespace DocuSignConnector
             string scheme = string.Empty;
             string response = string.Empty;
             string envelopeId = string.Empty;
-            GetCriterialList(criteria).TryGetValue("envelopeId", out envelopeId);
+            GetCriteriaList(criteria).TryGetValue("envelopeId", out envelopeId);
             try
             {
-                url += ("restapi/v2/login_information");
+                url += "restapi/v2/login_information";
                 scheme = ParseDataFromResponse(GetResponseBody(InitializeRequest(url, "GET", null, username, password, integratorKey)), "baseUrl");
                 
                 url = scheme + "/envelopes/" + envelopeId + "/documents";
@@ -520,7 +518,6 @@ namespace DocuSignConnector
             {
                 using (WebResponse errorResponse = ex.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)errorResponse;
                     // With no response (a DNS failure or timeout) the exception itself is logged.
                     using (Stream data = errorResponse?.GetResponseStream())
                         DatasourceProvider.LogEvent(data == null ? ex.ToString() : new StreamReader(data).ReadToEnd(), Intelledox.Model.Log.LogCategory.Error);
@@ -566,7 +563,7 @@ namespace DocuSignConnector
             request.Method = method;
             AddRequestHeaders(request, email, password, intKey);
 
-            if ((null != body))
+            if (body != null)
             {
                 AddRequestBody(request, body);
             }
@@ -643,7 +640,7 @@ namespace DocuSignConnector
         /// duplicate field name coming from a sub-filter makes Dictionary.Add throw
         /// ArgumentException.
         /// </summary>
-        private Dictionary<string, string> GetCriterialList(DataFilter criteria)
+        private Dictionary<string, string> GetCriteriaList(DataFilter criteria)
         {
             Dictionary<string, string> returnValue = new Dictionary<string, string>();
             if (criteria != null)
@@ -654,7 +651,7 @@ namespace DocuSignConnector
                 {
                     foreach (DataFilter subCriteria in criteria.SubFilters)
                     {
-                        foreach (KeyValuePair<string, string> pair in GetCriterialList(subCriteria))
+                        foreach (KeyValuePair<string, string> pair in GetCriteriaList(subCriteria))
                         {
                             returnValue.Add(pair.Key, pair.Value);
                         }
